@@ -8,6 +8,52 @@ using UnityEngine.SceneManagement;
 
 namespace RollOfTheScoutPandora
 {
+    // The start: the loader creates this beside the main mod. It binds the config, patches the game's
+    // hook methods and sets the mode's state machine going, kept across scene loads.
+    [BepInPlugin(Guid, "RollOfTheScoutPandora", "1.0.0")]
+    [BepInDependency("RollOfTheScout")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "RollOfTheScoutPandora";
+
+        private Harmony _harmony;
+
+        public static BepInEx.Logging.ManualLogSource Log { get; private set; }
+
+        private void Awake()
+        {
+            Log = Logger;
+            PandoraModeConfig.Initialize(Config);
+            _harmony = new Harmony(Guid);
+            Patch(typeof(CheckpointFlag), "SetColor", nameof(CheckpointPatches.SetColorPostfix));
+            Patch(typeof(CheckpointFlag), "OnDisable", nameof(CheckpointPatches.OnDisablePostfix));
+            Patch(typeof(CharacterData), "RegainItems", nameof(CheckpointPatches.RegainItemsPostfix));
+            Patch(typeof(CharacterData), "Die", nameof(CheckpointPatches.DiePostfix));
+            _harmony.Patch(AccessTools.Method(typeof(RespawnChest), "SpawnItems"),
+                prefix: new HarmonyMethod(typeof(Plugin), nameof(RespawnChestSpawnItemsPrefix)));
+
+            GameObject manager = new GameObject("PandoraModeManager");
+            DontDestroyOnLoad(manager);
+            manager.AddComponent<PandoraModeManager>();
+        }
+
+        private void OnDestroy()
+        {
+            _harmony?.UnpatchAll(Guid);
+        }
+
+        private void Patch(System.Type type, string method, string postfix)
+        {
+            _harmony.Patch(AccessTools.Method(type, method), postfix: new HarmonyMethod(typeof(CheckpointPatches), postfix));
+        }
+
+        // The statue's items are skipped while the mode says so.
+        private static bool RespawnChestSpawnItemsPrefix()
+        {
+            return PandoraModeManager.Instance == null || !PandoraModeManager.Instance.ShouldSuppressRespawnChestItems();
+        }
+    }
+
     // Patches for the base-mod hook methods. All postfixes are filtered to the master client.
     public static class CheckpointPatches
     {
