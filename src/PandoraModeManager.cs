@@ -584,7 +584,7 @@ namespace RollOfTheScoutPandora
                 }
             }
 
-            // Per-player death, revive and status entries for departed ids are dropped, so a
+            // Per-player death, revive, status and flag entries for departed ids are dropped, so a
             // player who leaves and returns goes through HandleAppearance again as a fresh join.
             foreach (string id in _activeIds)
             {
@@ -598,6 +598,7 @@ namespace RollOfTheScoutPandora
                     _pandoraDeathTimes.Remove(id);
                     _pandoraDeathPositions.Remove(id);
                     _lastStatus.Remove(id);
+                    RemoveFlagsOfPlayer(id);
                 }
             }
 
