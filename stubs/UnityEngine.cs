@@ -29,9 +29,7 @@ namespace UnityEngine
 
         public static void Destroy(Object o)
         {
-            if (o == null) return;
-            if (o is GameObject go) Engine.DestroyObject(go);
-            else if (o is Component c) Engine.DestroyComponent(c, true);
+            if (o is GameObject go && go != null) Engine.DestroyObject(go);
         }
 
         public static void DontDestroyOnLoad(Object o)
@@ -156,18 +154,15 @@ namespace UnityEngine
             {
                 DestroyObject(child);
             }
-            foreach (Component c in go.components.ToArray()) DestroyComponent(c, go.activeSelf);
+            // Every component is still there while the object's OnDisable and OnDestroy run.
+            Component[] components = go.components.ToArray();
+            foreach (string message in go.activeSelf ? new[] { "OnDisable", "OnDestroy" } : new[] { "OnDestroy" })
+            {
+                foreach (Component c in components) Call(c, message);
+            }
+            foreach (Component c in components) c.destroyed = true;
             go.destroyed = true;
             objects.Remove(go);
-        }
-
-        internal static void DestroyComponent(Component c, bool active)
-        {
-            if (c.destroyed) return;
-            if (active) Call(c, "OnDisable");
-            Call(c, "OnDestroy");
-            c.destroyed = true;
-            c.gameObject.components.Remove(c);
         }
 
         // The engine finds its messages by name, private or public, on the type or a base type.
