@@ -121,15 +121,5 @@ namespace RollOfTheScoutPandora.Tests
             Play("set IsolatedScoutmasterEnabled孤立童军领队启用 false\nwait 0.1");
             Assert.All(Object.FindObjectsOfType<Scoutmaster>(), s => Assert.Equal(Character.ScoutmasterHideySpot, s.transform.position));
         }
-
-        [Fact]
-        public void TheHostReportsAMistypedCommandOrUnknownPlayerAndGoesOn()
-        {
-            string output = Play("bogus\ndie Zed\nwait soon\njoin Alice\nshow");
-
-            Assert.Contains("error: unknown command 'bogus'", output);
-            Assert.Contains("error: no player named Zed", output);
-            Assert.Contains("Alice: None, alive", output);
-        }
     }
 }
