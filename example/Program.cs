@@ -199,8 +199,9 @@ namespace RollOfTheScoutPandora.Example
             }
             GameObject peak = Place("Peak", 0f, 600f);
             peak.SetActive(false);
-            peak.AddComponent<PeakHandler>().flareBox = Place("FlareBox", 0f, 600f);
-            peak.GetComponent<PeakHandler>().flareBox.transform.parent = peak.transform;
+            GameObject flareBox = Place("FlareBox", 0f, 600f);
+            flareBox.transform.parent = peak.transform;
+            peak.AddComponent<PeakHandler>().flareBox = flareBox;
             foreach (Character c in Character.AllCharacters)
             {
                 c.transform.position = MapHandler.CurrentBaseCampSpawnPoint.position;

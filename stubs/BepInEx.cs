@@ -168,18 +168,20 @@ namespace BepInEx.Configuration
         {
             ConfigDefinition definition = new ConfigDefinition(section, key);
             ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-            if (_read.TryGetValue(definition, out string text))
+            _entries.Add(entry);
+            try
             {
-                try
+                // Setting the file's value saves the file with it.
+                if (_read.TryGetValue(definition, out string text))
                 {
                     entry.SetSerializedValue(text);
-                }
-                catch (FormatException)
-                {
-                    // A value that does not parse leaves the default, as the loader does.
+                    return entry;
                 }
             }
-            _entries.Add(entry);
+            catch (FormatException)
+            {
+                // A value that does not parse leaves the default, as the loader does.
+            }
             Save();
             return entry;
         }
