@@ -1609,7 +1609,7 @@ namespace RollOfTheScoutPandora
                 {
                     continue;
                 }
-                bool phitonedOut = false;
+                bool hasNearbyPandora = false;
                 foreach (Character other in _pandoraAlive)
                 {
                     if (other == candidate || other == null || other.data == null)
@@ -1619,11 +1619,11 @@ namespace RollOfTheScoutPandora
                     float sqr = (other.Center - candidate.Center).sqrMagnitude;
                     if (sqr <= sqrRadius)
                     {
-                        phitonedOut = true;
+                        hasNearbyPandora = true;
                         break;
                     }
                 }
-                if (!phitonedOut)
+                if (!hasNearbyPandora)
                 {
                     _isolatedPandora.Add(candidate);
                 }
@@ -1853,10 +1853,10 @@ namespace RollOfTheScoutPandora
             {
                 return null;
             }
-            string returned = PandoraModeBridge.StableIdOf(character);
-            if (!string.IsNullOrEmpty(returned))
+            string bridgeId = PandoraModeBridge.StableIdOf(character);
+            if (!string.IsNullOrEmpty(bridgeId))
             {
-                return returned;
+                return bridgeId;
             }
             PhotonView view = character.photonView;
             // Without a bridge id, the Photon view id prefixed with "v:" is used.
