@@ -1036,7 +1036,7 @@ namespace RollOfTheScoutPandora
             // Vector3.zero means OnCharacterDied captured no death position, so the current body
             // center is used instead.
             Vector3 position = _winnerDeathPos != Vector3.zero ? _winnerDeathPos : winner.Center;
-            winner.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, (object)position, false, -1);
+            winner.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, position, false, -1);
             HostApi.ClearAllNegativeStatuses(winner);
             PandoraModeBridge.GrantInvincible(winner, "潘多拉大乱斗·赢家保护");
             SetSkeleton(winner, true);
@@ -1053,7 +1053,7 @@ namespace RollOfTheScoutPandora
                 return;
             }
             Vector3 target = GetTeleportTarget(winner);
-            winner.photonView.RPC("WarpPlayerRPC", RpcTarget.All, (object)target, true);
+            winner.photonView.RPC("WarpPlayerRPC", RpcTarget.All, target, true);
             _teleportPending = false;
 
             // Reward and revive-all run once per level. Later teleports after a winner revive only
@@ -1276,7 +1276,7 @@ namespace RollOfTheScoutPandora
                 // Each lands at a random point within 1.5 m of the center on both horizontal axes,
                 // 1.2 m up.
                 Vector3 pos = center + new Vector3(UnityEngine.Random.Range(-1.5f, 1.5f), 1.2f, UnityEngine.Random.Range(-1.5f, 1.5f));
-                c.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, (object)pos, false, -1);
+                c.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, pos, false, -1);
                 // The stamp keeps HandleRevival from treating these revives as unauthorized.
                 _authorizedReviveAt[StableId(c)] = Time.time;
                 PandoraModeBridge.ForceAssign(c, ClassType.None);
@@ -1339,7 +1339,7 @@ namespace RollOfTheScoutPandora
                 {
                     pos = c.Center;
                 }
-                c.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, (object)pos, false, -1);
+                c.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, pos, false, -1);
                 _authorizedReviveAt[id] = Time.time;
                 // Revived players rejoin as Pandora with their death state cleared, so TickVictory
                 // judges the rematch again on the next frame.
@@ -1424,7 +1424,7 @@ namespace RollOfTheScoutPandora
             // The victim lands within 1 m horizontally of the target and 0.5 m up.
             Vector2 offset = UnityEngine.Random.insideUnitCircle * AntiIsolationSafeOffset;
             Vector3 destination = target.Center + new Vector3(offset.x, 0.5f, offset.y);
-            victim.photonView.RPC("WarpPlayerRPC", RpcTarget.All, (object)destination, true);
+            victim.photonView.RPC("WarpPlayerRPC", RpcTarget.All, destination, true);
 
             string victimId = StableId(victim);
             if (!string.IsNullOrEmpty(victimId))
@@ -1574,7 +1574,7 @@ namespace RollOfTheScoutPandora
             }
             // 撤回追击状态：取消锁定目标 + 丢到原版 hideySpot 重新进入待命。
             view.RPC("RPCA_SetCurrentTarget", RpcTarget.All, -1, 0f);
-            view.RPC("WarpPlayerRPC", RpcTarget.All, (object)Character.ScoutmasterHideySpot, false);
+            view.RPC("WarpPlayerRPC", RpcTarget.All, Character.ScoutmasterHideySpot, false);
             view.RPC("StopClimbingRpc", RpcTarget.All, 0f);
         }
 
