@@ -21,10 +21,10 @@ namespace RollOfTheScoutPandora
         private const float WinnerReviveGraceSeconds = 0.35f;
         private const float AuthorizedReviveWindow = 2f;
 
-        // ---------- 支线 B：防孤立传送 ----------
+        // ---------- 防孤立传送 ----------
         private const float AntiIsolationTeleportInterval = 10f;
 
-        // ---------- 支线 A：孤立童军领队（Scoutmaster） ----------
+        // ---------- 孤立童军领队（Scoutmaster） ----------
         private const float IsolatedScoutmasterInterval = 15f;
         private const float IsolatedScoutmasterSpawnDistance = 10f;
         private const float IsolatedScoutmasterChaseSeconds = 30f;
@@ -47,10 +47,10 @@ namespace RollOfTheScoutPandora
         private readonly Dictionary<string, Vector3> _pandoraDeathPositions = new Dictionary<string, Vector3>();
         private readonly Dictionary<string, int> _lastStatus = new Dictionary<string, int>();
 
-        // ---------- 支线 B：防孤立传送 ----------
+        // ---------- 防孤立传送 ----------
         private readonly Dictionary<string, float> _antiIsolationTeleportAt = new Dictionary<string, float>();
 
-        // ---------- 支线 A：孤立童军领队 ----------
+        // ---------- 孤立童军领队 ----------
         private readonly List<ScoutmasterLink> _scoutmasterLinks = new List<ScoutmasterLink>();
 
         // ---------- 检查点插旗记录 ----------
@@ -1356,7 +1356,7 @@ namespace RollOfTheScoutPandora
             Plugin.Log.LogInfo("[RollOfTheScoutPandora] 加时重赛：复活最近死亡批次的 " + revived + " 名潘多拉之子。");
         }
 
-        // ==================== 支线 B：防孤立传送 ====================
+        // ==================== 防孤立传送 ====================
 
         private float _nextAntiIsolationTeleport;
 
@@ -1437,7 +1437,7 @@ namespace RollOfTheScoutPandora
                 + " 半径内无其他潘多拉，已传送到 " + Nickname(target) + " 处。");
         }
 
-        // ==================== 支线 A：孤立童军领队 ====================
+        // ==================== 孤立童军领队 ====================
 
         private float _nextIsolatedScoutmaster;
 
