@@ -134,8 +134,8 @@ namespace UnityEngine
         /// <summary>Destroys every object, sets the clock to 0 and goes back to the title scene.</summary>
         public static void Clear()
         {
-            foreach (GameObject go in objects.ToArray()) DestroyObject(go);
-            objects.Clear();
+            // A child is gone with its parent by the time the loop reaches it, and Destroy skips it.
+            foreach (GameObject go in objects.ToArray()) Object.Destroy(go);
             frames = 0;
             SceneManagement.SceneManager.LoadScene("Title");
         }
